@@ -52,11 +52,13 @@ namespace vGamePadSetting
             //レジストリ書き換え処理
             //計量化ばーじょんのレポートディスクリプタに変更
 
-            RegistryKey rk = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\vjoy\Parameters\Device01");
-            // The value name is spelled as it stands here; the registry value is matched by exact
-            // name, so changing the spelling writes a different value.
-            rk.SetValue("HidReportDesctiptor", G_DefaultReportDescriptor205);
-            rk.SetValue("HidReportDesctiptorSize", G_DefaultReportDescriptor205.Length);
+            using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\vjoy\Parameters\Device01"))
+            {
+                // The value name is spelled as it stands here; the registry value is matched by exact
+                // name, so changing the spelling writes a different value.
+                rk.SetValue("HidReportDesctiptor", G_DefaultReportDescriptor205);
+                rk.SetValue("HidReportDesctiptorSize", G_DefaultReportDescriptor205.Length);
+            }
 
             //ドライバフォーマット再読み込みしたげる
             NativeMethods.refresh_vjoy();
@@ -69,7 +71,7 @@ namespace vGamePadSetting
 
             MessageBox.Show("vGamePadの設定が完了しました。", "vGamePad環境設定" , MessageBoxButton.OK, MessageBoxImage.Information);
             //終了
-            Shutdown(-1);
+            Shutdown();
         }
 
         /// <summary>
